@@ -9,7 +9,6 @@ using EPiServer.ServiceLocation;
 using EPiServer.Shell;
 using EPiServer.ContentChannels;
 using EPiServer.Core;
-using EPiServer.Core.XmlFragments;
 using EPiServer.DataAbstraction;
 using EPiServer.Framework.Localization;
 using EPiServer.Labs.XmlRpc;

@@ -11,8 +11,6 @@ using System.Web.Security;
 using System.Web.SessionState;
 using EPiServer.Core;
 using EPiServer.ContentChannels;
-using EPiServer.Core.Html;
-using EPiServer.Core.Html.StringParsing;
 using EPiServer.Data.Dynamic;
 using EPiServer.DataAbstraction;
 using EPiServer.DataAccess;
@@ -23,7 +21,6 @@ using EPiServer.Logging;
 using EPiServer.Labs.XmlRpc;
 using EPiServer.Security;
 using EPiServer.Web;
-using EPiServer.Web.Hosting;
 using EPiServer.Web.Routing;
 
 namespace EPiServer.OfficePublish

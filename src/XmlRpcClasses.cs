@@ -1,3 +1,4 @@
+using System;
 using EPiServer.Labs.XmlRpc;
 
 namespace EPiServer.OfficePublish
@@ -77,5 +78,33 @@ namespace EPiServer.OfficePublish
 
         [XmlRpcMissingMapping(MappingAction.Ignore)]
         public string url { get; set; }
+    }
+
+    /// <summary>
+    /// A blog post on the wire. A client may leave out postid, categories, dateCreated (then
+    /// DateTime.MinValue) and IsPublished; categories then stay empty.
+    /// </summary>
+    public class Post
+    {
+        public Post()
+        {
+            categories = new string[0];
+        }
+
+        [XmlRpcMissingMapping(MappingAction.Ignore)]
+        public string postid { get; set; }
+
+        public string title { get; set; }
+
+        public string description { get; set; }
+
+        [XmlRpcMissingMapping(MappingAction.Ignore)]
+        public string[] categories { get; set; }
+
+        [XmlRpcMissingMapping(MappingAction.Ignore)]
+        public DateTime dateCreated { get; set; }
+
+        [XmlRpcMissingMapping(MappingAction.Ignore)]
+        public bool IsPublished { get; set; }
     }
 }
