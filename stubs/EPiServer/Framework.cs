@@ -58,7 +58,7 @@ namespace EPiServer.Framework.Blobs
 {
     public class Blob
     {
-        private MemoryStream data = new MemoryStream();
+        private MemoryStream data;
 
         public Blob(Uri id)
         {

@@ -120,7 +120,7 @@ namespace EPiServer.Labs.XmlRpc
                 throw new FaultException(ParseError, "Unreadable XML-RPC request: " + ex.Message);
             }
             var name = ((string)call.Element("methodName") ?? "").Trim();
-            var method = GetType().GetInterfaces().SelectMany(i => i.GetMethods()).Concat(GetType().GetMethods())
+            var method = GetType().GetInterfaces().SelectMany(i => i.GetMethods())
                 .FirstOrDefault(m => m.GetCustomAttributes(typeof(XmlRpcMethodAttribute), true)
                     .Cast<XmlRpcMethodAttribute>().Any(a => a.Name == name));
             if (method == null)
