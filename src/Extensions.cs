@@ -107,9 +107,9 @@ namespace EPiServer.OfficePublish
             {
                 foreach (var categoryId in categorizable.Category)
                 {
-                    // The result of FindChild is used without a null check, so a category id
-                    // missing from the tree will throw here.
+                    // A category id deleted from the tree is skipped.
                     var category = root.FindChild(categoryId);
+                    if (category == null) continue;
                     categoryList.Add(category);
                     // Only direct children are added, not deeper descendants. A parent shared by
                     // two ids adds its children twice.
@@ -133,6 +133,7 @@ namespace EPiServer.OfficePublish
                 foreach (var categoryId in categorizable.Category)
                 {
                     var category = root.FindChild(categoryId);
+                    if (category == null) continue;
                     categoryList.Add(category);
                 }
             }

@@ -595,7 +595,7 @@ namespace EPiServer.OfficePublish
                 // returns no description or categories.
                 foreach (var descriptionFieldName in fieldMap[MappingDescriptionFieldName])
                 {
-                    string description = ((IContentData)content).Property[descriptionFieldName].Value.ToString();
+                    string description = Convert.ToString(((IContentData)content).Property[descriptionFieldName].Value);
                     Global.UrlRewriteProvider.ConvertToExternal(baseUrl, content.ContentLink, Encoding.UTF8);
                     if (!String.IsNullOrEmpty(description))
                     {

@@ -101,7 +101,7 @@ namespace EPiServer.OfficePublish
                                 reg.AppendFormat(this.defaultAccountTemplate, blog.blogid).AppendLine().AppendLine();
                                 isFirst = false;
                             }
-                            reg.AppendFormat(this.registrationTemplate, blog.blogid, blog.posturl, blog.blogName, blog.url).AppendLine().AppendLine();
+                            reg.AppendFormat(this.registrationTemplate, blog.blogid, blog.posturl, blog.blogName.Replace(@"\", @"\\").Replace("\"", "\\\""), blog.url).AppendLine().AppendLine();
                         }
                     }
                 }

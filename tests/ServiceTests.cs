@@ -93,6 +93,18 @@ namespace EPiServer.OfficePublish.Tests
         }
 
         [Fact]
+        public void GetPostOfAPostWithNoBodyAndADeletedCategoryGivesWhatIsLeft()
+        {
+            var post = (BlogPost)Load(NewPost("editor", "Bare", true, "News")).CreateWritableClone();
+            post.Property["MainBody"].Value = null;
+            post.Category.Add(9999);
+            repository.Save(post, SaveAction.Publish, AccessLevel.NoAccess);
+            var result = service.GetPost(post.ContentLink.ToString(), "editor", "editor");
+            Assert.Equal(string.Empty, result.description);
+            Assert.Equal(new[] { "News" }, result.categories);
+        }
+
+        [Fact]
         public void GetRecentPostsGivesTheNewestFirstUpToTheCount()
         {
             var ids = new[] { 2101, 2103, 2102 }.Select(year => service.NewPost(BlogId, "editor", "editor", new Post { title = "Year " + year, description = "d", dateCreated = new DateTime(year, 1, 1) }, true)).ToArray();
@@ -116,6 +128,24 @@ namespace EPiServer.OfficePublish.Tests
         {
             var titles = service.GetCategories(BlogId, "editor", "editor").Select(c => c.title).ToArray();
             Assert.Equal(new[] { "Blog", "News", "Technology" }, titles.Take(3));
+        }
+
+        [Fact]
+        public void ACategoryDeletedFromTheTreeIsLeftOutOfTheBlogsCategories()
+        {
+            var root = repository.Get<StandardPage>(Channel.GetRootContentLink()).CreateWritableClone();
+            root.Category.Add(9999);
+            repository.Save(root, SaveAction.Publish, AccessLevel.NoAccess);
+            try
+            {
+                Assert.DoesNotContain(null, service.GetCategories(BlogId, "editor", "editor").Select(c => c.title));
+                Assert.Equal(new[] { "News" }, Load(NewPost("editor", "Filed", true, "News")).GetCategories().Select(c => c.Name));
+            }
+            finally
+            {
+                root.Category.Remove(9999);
+                repository.Save(root, SaveAction.Publish, AccessLevel.NoAccess);
+            }
         }
 
         [Fact]
