@@ -58,8 +58,6 @@ namespace EPiServer.Framework.Blobs
 {
     public class Blob
     {
-        private MemoryStream data;
-
         public Blob(Uri id)
         {
             ID = id;
@@ -69,7 +67,7 @@ namespace EPiServer.Framework.Blobs
 
         public Stream OpenWrite()
         {
-            return data = new MemoryStream();
+            return new MemoryStream();
         }
     }
 
