@@ -38,10 +38,10 @@ namespace EPiServer.OfficePublish
         }
 
         #region IHttpHandler
-        void IHttpHandler.ProcessRequest(HttpContext RequestContext)
+        void IHttpHandler.ProcessRequest(HttpContext context)
         {
-            var request = new XmlRpcHttpRequest(RequestContext.Request);
-            var response = new XmlRpcHttpResponse(RequestContext.Response);
+            var request = new XmlRpcHttpRequest(context.Request);
+            var response = new XmlRpcHttpResponse(context.Response);
 
             HandleHttpRequest(request, response);
         }
@@ -254,25 +254,25 @@ namespace EPiServer.OfficePublish
                 {
                     // The clone is needed because content from the repository is read-only;
                     // setting properties and saving need a writable copy.
-                    var existingDate = ContentRepository.Service.Get<ContentData>(ContentReference.Parse(postId)).CreateWritableClone() as IContent;
-                    if (existingDate == null || !existingDate.QueryDistinctAccess(AccessLevel.Edit))
+                    var existingContent = ContentRepository.Service.Get<ContentData>(ContentReference.Parse(postId)).CreateWritableClone() as IContent;
+                    if (existingContent == null || !existingContent.QueryDistinctAccess(AccessLevel.Edit))
                     {
                         string error = string.Format("User {0} does not have edit access to content {1}", username, postId);
                         _logger.Error(error);
                         throw new InvalidOperationException(error);
                     }
-                    ContentChannel channel = GetChannel(existingDate);
+                    ContentChannel channel = GetChannel(existingContent);
 
-                    ContentReference res = SavePost(existingDate, postData, channel, publish);
+                    ContentReference res = SavePost(existingContent, postData, channel, publish);
                     // if the blog was moved on the backend and not published update it
-                    if (!ContentReference.IsNullOrEmpty(res) && existingDate.ParentLink != channel.GetRootContentLink())
+                    if (!ContentReference.IsNullOrEmpty(res) && existingContent.ParentLink != channel.GetRootContentLink())
                     {
                         ContentRepository.Service.Move(res, channel.GetRootContentLink());
                     }
 
-                    var postId2 = res.ToString();
-                    _logger.Debug("Done EditPost - postId: {0}, username: {1}, title: {2}, publish: {3} - page reference: {4}", postId, username, postData.title, publish.ToString(), postId2);
-                    return postId2;
+                    var result = res.ToString();
+                    _logger.Debug("Done EditPost - postId: {0}, username: {1}, title: {2}, publish: {3} - page reference: {4}", postId, username, postData.title, publish.ToString(), result);
+                    return result;
                 });
         }
 
@@ -352,10 +352,10 @@ namespace EPiServer.OfficePublish
         private ContentReference CreateRootFolderForPublishOfficeMedia()
         {
             var startPageType = ContentTypeRepository.Service.Load(ContentRepository.Service.Get<IContent>(SiteDefinition.Current.StartPage, NullLanguageSelector.Instance).ContentTypeID);
-            var futureConentFolderType = ContentTypeRepository.Service.Load(typeof(ContentFolder));
+            var contentFolderType = ContentTypeRepository.Service.Load(typeof(ContentFolder));
 
             //Allow contentFolder to be created and set as child under startpage
-            AllowContentTypeRelation(startPageType, futureConentFolderType);
+            AllowContentTypeRelation(startPageType, contentFolderType);
 
             //Create folder by path: "/global/AddOn/OfficePublish"
             return CreateContentFolderByPath(SiteDefinition.Current.GlobalAssetsRoot, "/AddOn/OfficePublish");
@@ -499,12 +499,12 @@ namespace EPiServer.OfficePublish
                 () =>
                 {
                     bool rs = false;
-                    var existingDate = ContentRepository.Service.Get<ContentData>(ContentReference.Parse(postId)).CreateWritableClone() as IContent;
+                    var existingContent = ContentRepository.Service.Get<ContentData>(ContentReference.Parse(postId)).CreateWritableClone() as IContent;
                     // Without Delete access nothing is removed and false is returned, not an
                     // error. The delete also removes descendants.
-                    if (existingDate.QueryDistinctAccess(AccessLevel.Delete))
+                    if (existingContent.QueryDistinctAccess(AccessLevel.Delete))
                     {
-                        ContentRepository.Service.Delete(existingDate.ContentLink, true, AccessLevel.Delete);
+                        ContentRepository.Service.Delete(existingContent.ContentLink, true, AccessLevel.Delete);
                         rs = true;
                     }
 
@@ -532,7 +532,7 @@ namespace EPiServer.OfficePublish
             // otherwise CheckIn). Taking the minimum of the flag values relies on CheckIn being a
             // lower number than Save|Publish, so any one source that allows only check-in keeps
             // the post from being published.
-            SaveAction policyLImit = (SaveAction)new int[] {(int)channel.SaveAction ,  
+            SaveAction policyLimit = (SaveAction)new int[] {(int)channel.SaveAction ,  
                                                             isPublishFromAPI ? (int)(SaveAction.Save | SaveAction.Publish): (int)SaveAction.CheckIn,
                                                             channel.GetRootContent().QueryDistinctAccess(AccessLevel.Publish) ? (int)(SaveAction.Save | SaveAction.Publish): (int)SaveAction.CheckIn
                                                           }.Min();
@@ -540,7 +540,7 @@ namespace EPiServer.OfficePublish
             ContentReference rs;
             try
             {
-                rs = ContentRepository.Service.Save(content, policyLImit);
+                rs = ContentRepository.Service.Save(content, policyLimit);
             }
             catch (AccessDeniedException adde)
             {

@@ -40,9 +40,9 @@ namespace EPiServer.OfficePublish
 
         public static ShellModule GetShellModule()
         {
-            ModuleTable moduleTables = ServiceLocator.Current.GetInstance<ModuleTable>();
+            ModuleTable moduleTable = ServiceLocator.Current.GetInstance<ModuleTable>();
             // Returns null when this assembly isn't registered as a shell module.
-            return moduleTables.GetModuleOrDefault(Assembly.GetExecutingAssembly());
+            return moduleTable.GetModuleOrDefault(Assembly.GetExecutingAssembly());
         }
 
     }
