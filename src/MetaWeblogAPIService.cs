@@ -141,7 +141,7 @@ namespace EPiServer.OfficePublish
                          var blogInfo = channel.GetBlogInfo(rootContent);
                          if (blogInfo != null)
                          {
-                             rs.Add((BlogInfo)blogInfo);
+                             rs.Add(blogInfo);
                          }
                      }
                  }
@@ -382,10 +382,9 @@ namespace EPiServer.OfficePublish
         /// Create content folder by full path, not exists folder will be created
         private ContentReference CreateContentFolderByPath(ContentReference root, string folderPath)
         {
-            var returnRef = ContentReference.EmptyReference;
             if (string.IsNullOrWhiteSpace(folderPath))
             {
-                return returnRef;
+                return ContentReference.EmptyReference;
             }
             // Empty segments are dropped, so leading, trailing or doubled slashes add no levels.
             // Each level is reused if it exists, which makes repeated calls return the same
@@ -396,8 +395,7 @@ namespace EPiServer.OfficePublish
             {
                 parentRef = GetOrCreateContentFolder(parentRef, folderSegment);
             }
-            returnRef = parentRef;
-            return returnRef;
+            return parentRef;
         }
 
         ///Allow parent - child relation
@@ -595,7 +593,7 @@ namespace EPiServer.OfficePublish
                 // returns no description or categories.
                 foreach (var descriptionFieldName in fieldMap[MappingDescriptionFieldName])
                 {
-                    string description = Convert.ToString(((IContentData)content).Property[descriptionFieldName].Value);
+                    string description = Convert.ToString(content.Property[descriptionFieldName].Value);
                     Global.UrlRewriteProvider.ConvertToExternal(baseUrl, content.ContentLink, Encoding.UTF8);
                     if (!String.IsNullOrEmpty(description))
                     {
@@ -688,7 +686,7 @@ namespace EPiServer.OfficePublish
         {
             try
             {
-                ((IContentData)content).Property[propName].Value = value;
+                content.Property[propName].Value = value;
             }
             catch (InvalidPropertyValueException)
             {
